@@ -36,7 +36,7 @@ namespace Galnonia.Randevu.Controllers
         </SOAP-ENV:Body>
     </SOAP-ENV:Envelope>";
 
-            const string endpoint = "http://203.0.113.10:8097/erandevu.php";
+            const string endpoint = "erandevu.php";
             var httpContent = new StringContent(soapEnvelope, Encoding.UTF8, "text/xml");
             var response = await _client.PostAsync(endpoint, httpContent);
 
@@ -71,7 +71,7 @@ namespace Galnonia.Randevu.Controllers
         </SOAP-ENV:Body>
     </SOAP-ENV:Envelope>";
 
-            const string endpoint = "http://203.0.113.10:8097/erandevu.php";
+            const string endpoint = "erandevu.php";
             var httpContent = new StringContent(soapEnvelope, Encoding.UTF8, "text/xml");
             var response = await _client.PostAsync(endpoint, httpContent);
 
@@ -107,7 +107,7 @@ namespace Galnonia.Randevu.Controllers
     </SOAP-ENV:Body>
 </SOAP-ENV:Envelope>";
 
-            const string endpoint = "http://203.0.113.10:8097/erandevu.php";
+            const string endpoint = "erandevu.php";
             var httpContent = new StringContent(soapEnvelope, Encoding.UTF8, "text/xml");
             var response = await _client.PostAsync(endpoint, httpContent);
 
@@ -148,7 +148,7 @@ namespace Galnonia.Randevu.Controllers
   </SOAP-ENV:Body>
 </SOAP-ENV:Envelope>";
 
-            const string endpoint = "http://203.0.113.10:8097/erandevu.php";
+            const string endpoint = "erandevu.php";
             var httpContent = new StringContent(soapEnvelope, Encoding.UTF8, "text/xml");
             var response = await _client.PostAsync(endpoint, httpContent);
 
@@ -184,7 +184,7 @@ namespace Galnonia.Randevu.Controllers
             var httpContent = new StringContent(soapEnvelope, Encoding.UTF8, "text/xml");
 
             var response = await _client.PostAsync(
-                "http://203.0.113.10:8097/erandevu.php", 
+                "erandevu.php", 
                 httpContent);
 
             if (!response.IsSuccessStatusCode)
@@ -233,7 +233,7 @@ namespace Galnonia.Randevu.Controllers
 
                 var content = new StringContent(soapEnvelope, Encoding.UTF8, "text/xml");
 
-                var response = await _client.PostAsync("http://203.0.113.10:8097/erandevu.php", content);
+                var response = await _client.PostAsync("erandevu.php", content);
 
                 var responseContent = await response.Content.ReadAsStringAsync();
 
