@@ -93,8 +93,11 @@ namespace ErandevuStub
         {
             string Value(string name) => operation.Descendants(name).FirstOrDefault()?.Value;
             int Id(string name) => int.TryParse(Value(name), out var id) ? id : 0;
-            T Find<T>(IEnumerable<T> items, Func<T, bool> match, string name) =>
-                items.FirstOrDefault(match) ?? throw new KeyNotFoundException($"Unknown {name}: {Value(name)}");
+            T Find<T>(IEnumerable<T> items, Func<T, int> idOf, string name)
+            {
+                var id = Id(name);
+                return items.FirstOrDefault(item => idOf(item) == id) ?? throw new KeyNotFoundException($"Unknown {name}: {Value(name)}");
+            }
             void CheckHospital()
             {
                 if (Id("HospitalID") != HospitalID)
@@ -114,23 +117,23 @@ namespace ErandevuStub
                     case "GetDepartmentListRequest":
                     {
                         CheckHospital();
-                        var branch = Find(_branches, b => b.ID == Id("BranchID"), "BranchID");
+                        var branch = Find(_branches, b => b.ID, "BranchID");
                         return _departments.Where(d => d.BranchID == branch.ID).Select(d => new XElement("Department",
                             new XElement("DepartmentID", d.ID), new XElement("DepartmentName", d.Name))).ToArray();
                     }
                     case "GetDoctorListRequest":
                     {
                         CheckHospital();
-                        var branch = Find(_branches, b => b.ID == Id("BranchID"), "BranchID");
-                        var department = Find(_departments, d => d.ID == Id("DepartmentID") && d.BranchID == branch.ID, "DepartmentID");
+                        var branch = Find(_branches, b => b.ID, "BranchID");
+                        var department = Find(_departments.Where(d => d.BranchID == branch.ID), d => d.ID, "DepartmentID");
                         return _doctors.Where(d => d.DepartmentID == department.ID).Select(d => new XElement("Doctor",
                             new XElement("DoctorID", d.ID), new XElement("DoctorName", d.Name))).ToArray();
                     }
                     case "GetEmptySlotsForDoctorRequest":
                     {
                         CheckHospital();
-                        var department = Find(_departments, d => d.ID == Id("DepartmentID"), "DepartmentID");
-                        var doctor = Find(_doctors, d => d.ID == Id("DoctorID") && d.DepartmentID == department.ID, "DoctorID");
+                        var department = Find(_departments, d => d.ID, "DepartmentID");
+                        var doctor = Find(_doctors.Where(d => d.DepartmentID == department.ID), d => d.ID, "DoctorID");
                         var start = DateTime.Parse(Value("StartTime"), CultureInfo.InvariantCulture);
                         var end = DateTime.Parse(Value("EndTime"), CultureInfo.InvariantCulture);
                         return _slots.Where(s => s.DoctorID == doctor.ID && s.State == "free" && s.Time >= start && s.Time <= end)
@@ -139,7 +142,7 @@ namespace ErandevuStub
                     }
                     case "ReserveSlotRequest":
                     {
-                        var slot = Find(_slots, s => s.ID == Id("SlotID"), "SlotID");
+                        var slot = Find(_slots, s => s.ID, "SlotID");
                         if (slot.State != "free")
                             throw new InvalidOperationException($"Slot {slot.ID} is {slot.State}, not free.");
                         slot.State = "reserved";
@@ -147,7 +150,7 @@ namespace ErandevuStub
                     }
                     case "MakeAppointmentRequest":
                     {
-                        var slot = Find(_slots, s => s.ID == Id("SlotID"), "SlotID");
+                        var slot = Find(_slots, s => s.ID, "SlotID");
                         if (slot.State == "booked")
                             throw new InvalidOperationException($"Slot {slot.ID} is already booked.");
                         if (new[] { "TCKNo", "Name", "Surname" }.FirstOrDefault(name => string.IsNullOrWhiteSpace(Value(name))) is { } missing)
