@@ -239,7 +239,7 @@ namespace Galnonia.Randevu.Controllers
 
                 var result = ParseAppointmentResponse(responseContent);
 
-                if (response.IsSuccessStatusCode)
+                if (response.IsSuccessStatusCode && !result.IsFault)
                 {
                     return Ok(new { result.AppointmentID, result.GUID });
                 }

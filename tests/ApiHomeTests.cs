@@ -4,6 +4,8 @@ using ErandevuStub;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -30,6 +32,18 @@ namespace Galnonia.Randevu.Tests
         {
             await _api.DisposeAsync();
             await _service.DisposeAsync();
+        }
+    }
+
+    // Answers every call with 200 and an empty SOAP body, as a service that lost its result would.
+    public class EmptyReplyHandler : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = new StringContent(@"<SOAP-ENV:Envelope xmlns:SOAP-ENV=""http://schemas.xmlsoap.org/soap/envelope/""><SOAP-ENV:Body/></SOAP-ENV:Envelope>")
+            });
         }
     }
 
@@ -137,6 +151,11 @@ namespace Galnonia.Randevu.Tests
             var noTckNo = await SaveAppointment((await FreeSlots("110/11")).First(), "");
             Assert.Equal(HttpStatusCode.BadRequest, noTckNo.StatusCode);
             Assert.Equal("TCKNo is required.", (string)JObject.Parse(await noTckNo.Content.ReadAsStringAsync())["message"]);
+
+            using var emptyReplyApi = new WebApplicationFactory<Program>().WithWebHostBuilder(builder => builder.ConfigureTestServices(services =>
+                services.AddHttpClient(string.Empty).ConfigurePrimaryHttpMessageHandler(() => new EmptyReplyHandler())));
+            var noIds = await emptyReplyApi.CreateClient().PostAsJsonAsync("/apihome/save-appointment", new { SlotID = 1, TCKNo = "12345678901" });
+            Assert.Equal(HttpStatusCode.BadRequest, noIds.StatusCode);
         }
     }
 }
