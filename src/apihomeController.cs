@@ -276,8 +276,7 @@ namespace Galnonia.Randevu.Controllers
 
             if (faultNode != null)
             {
-                var faultString = faultNode.SelectSingleNode("faultstring", nsmgr)?.InnerText ?? "Bilinmeyen hata.";
-                return faultString;
+                return faultNode.SelectSingleNode("faultstring", nsmgr)?.InnerText ?? "Bilinmeyen hata.";
             }
 
             return "Bilinmeyen hata.";
