@@ -301,11 +301,10 @@ namespace Galnonia.Randevu.Controllers
                 var faultNode = xmlDoc.SelectSingleNode("//SOAP-ENV:Fault", nsmgr);
                 if (faultNode != null)
                 {
-                    var faultString = faultNode.SelectSingleNode("faultstring", nsmgr);
                     return new AppointmentResponse
                     {
                         IsFault = true,
-                        FaultString = faultString?.InnerText ?? "Bilinmeyen hata."
+                        FaultString = faultNode.SelectSingleNode("faultstring", nsmgr)?.InnerText ?? "Bilinmeyen hata."
                     };
                 }
 
@@ -320,13 +319,10 @@ namespace Galnonia.Randevu.Controllers
                     throw new Exception("AppointmentID or GUID not found in the response.");
                 }
 
-                var appointmentId = appointmentIdNode.InnerText;
-                var guid = guidNode.InnerText;
-
                 return new AppointmentResponse
                 {
-                    AppointmentID = appointmentId,
-                    GUID = guid,
+                    AppointmentID = appointmentIdNode.InnerText,
+                    GUID = guidNode.InnerText,
                     IsFault = false
                 };
             }
